@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.IO;
 using System.Windows.Forms;
+using QpsfFileHeader = UniversalPackageBuilder.Lib.RDB.RdbFileHeader;
 
 namespace UniversalPackageBuilder.Lib.QPSF
 {
@@ -166,7 +167,7 @@ namespace UniversalPackageBuilder.Lib.QPSF
                 byte[] data = new byte[IndexList[i].FileSize];
                 reader.Read(data, 0, data.Length);
 
-                string saveTo = Path.Combine(savePath, IndexList[i].FileName);
+                string saveTo = IndexList[i].GetFileAbsolutePath(savePath);
 
                 try
                 {
