@@ -47,8 +47,7 @@ namespace UniversalPackageBuilder.Lib
         {
             get
             {
-                AssemblyCompanyAttribute company = (AssemblyCompanyAttribute)Attribute.GetCustomAttribute(this.GetType().Assembly, typeof(AssemblyCompanyAttribute));
-                return company == null ? "" : company.Company;
+                return ((AssemblyCompanyAttribute)Attribute.GetCustomAttribute(this.GetType().Assembly, typeof(AssemblyCompanyAttribute))).Company;
             }
         }
 
