@@ -162,6 +162,13 @@ namespace UniversalPackageBuilder.Tests
             handler.Extract(text, target);
             Assert.Equal("错误：无法打开文件！", actions.Last());
             Assert.Empty(Directory.GetFileSystemEntries(target));
+
+            // 文件头不符的 .qpsf：报告文件头读取失败，不写出文件
+            Qpsf qpsf = new Qpsf();
+            qpsf.ActionChanged += (s, e) => actions.Add(e.Param);
+            qpsf.Extract(text, target);
+            Assert.Equal("文件头读取失败", actions.Last());
+            Assert.Empty(Directory.GetFileSystemEntries(target));
         }
 
         [Fact]
@@ -184,6 +191,11 @@ namespace UniversalPackageBuilder.Tests
                 {
                     stream.Write(Content("STORED"), 0, Content("STORED").Length);
                 }
+                // 只有点号的名称
+                using (Stream stream = stg.CreateStorage("..").CreateStream("dots.txt"))
+                {
+                    stream.Write(Content("dots.txt"), 0, Content("dots.txt").Length);
+                }
                 stg.Commit();
             }
 
@@ -191,6 +203,11 @@ namespace UniversalPackageBuilder.Tests
             string target = NewFolder("target");
             handler.Extract(packed, target);
             Assert.Equal(Content("STORED"), File.ReadAllBytes(Path.Combine(target, "Real Name.txt")));
+            Assert.Equal(Content("dots.txt"), File.ReadAllBytes(Path.Combine(target, "__", "dots.txt")));
+            Assert.False(File.Exists(Path.Combine(root, "dots.txt")));
+
+            // 无法写入目标位置时，错误不被吞掉
+            Assert.ThrowsAny<IOException>(() => handler.Extract(packed, WriteFile("file.txt", new byte[0])));
 
             // 重新打包时按重命名记录恢复存储名称
             string repacked = Path.Combine(root, "repacked.stg");
@@ -198,6 +215,7 @@ namespace UniversalPackageBuilder.Tests
             using (FSLib.IOHelper.Storage.Storage stg = FSLib.IOHelper.Storage.StorageFile.OpenStorageFile(repacked))
             {
                 Assert.Contains("STORED", stg.GetChildElementsInfo().Select(e => e.Name));
+                Assert.Contains("..", stg.GetChildElementsInfo().Select(e => e.Name));
             }
         }
     }

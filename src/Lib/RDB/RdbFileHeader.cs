@@ -103,7 +103,7 @@ namespace UniversalPackageBuilder.Lib.RDB
         public bool ReadFileHeader(BinaryReader reader)
         {
             //文件头校验
-            if (VerifyFileHeader(reader) != HeaderVerifyResult.Error)
+            if (VerifyFileHeader(reader) == HeaderVerifyResult.Verifyed)
             {
                 reader.BaseStream.Seek(0, SeekOrigin.Begin);
                 byte[] readbuffer = new byte[16];

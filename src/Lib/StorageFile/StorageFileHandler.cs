@@ -57,7 +57,8 @@ namespace UniversalPackageBuilder.Lib.StorageFile
                     }
                     catch (Exception ee)
                     {
-                        ee.ToString();
+                        OnActionChanged("错误：" + ee.Message);
+                        throw;
                     }
                 }
             }
@@ -155,6 +156,11 @@ namespace UniversalPackageBuilder.Lib.StorageFile
             {
                 //名称存在无法保存到文件系统的字符，修正
                 newName = string.Join("", newName.Split(invalidChars, StringSplitOptions.RemoveEmptyEntries));
+            }
+            if (newName.Trim('.').Length == 0)
+            {
+                //名称只有点号，会指向当前或上级目录，修正
+                newName = newName.Replace('.', '_');
             }
             if (name != newName)
             {
