@@ -82,7 +82,7 @@ namespace UniversalPackageBuilder.Lib.QPSF
                     this.ExtractIndex(br);
 
                     OnActionChanged("正在计算文件数据");
-                    this.CalculateFielSize();
+                    this.CalculateFileSize();
 
                     OnActionChanged("正在导出文件");
                     this.ExtractFile(br, saveTo);
@@ -104,14 +104,14 @@ namespace UniversalPackageBuilder.Lib.QPSF
 
             while (reader.PeekChar() != -1 && reader.BaseStream.Position < this.FileHeader.FileDataOffset)
             {
-                QpsfFileItemHeader qpsdIndex = new QpsfFileItemHeader();
-                qpsdIndex.Read(reader);
+                QpsfFileItemHeader qpsfIndex = new QpsfFileItemHeader();
+                qpsfIndex.Read(reader);
 
-                IndexList.Add(qpsdIndex);
+                IndexList.Add(qpsfIndex);
 
 
                 CurrentIndex++;
-                OnProgressChanged(qpsdIndex.FileName);
+                OnProgressChanged(qpsfIndex.FileName);
             }
 
             FileCount = IndexList.Count;
@@ -122,7 +122,7 @@ namespace UniversalPackageBuilder.Lib.QPSF
         /// <summary>
         ///  计算所有文件的文件大小
         /// </summary>
-        public bool CalculateFielSize()
+        public bool CalculateFileSize()
         {
             //文件数如果大于1。说明如果文件是合并的文件，则需要单独计算文件大小信息。否则可能出现最后一个文件尾部数据丢失的危险
             if (IndexList.Count > 1)
@@ -270,12 +270,12 @@ namespace UniversalPackageBuilder.Lib.QPSF
 
             OnActionChanged("正在创建文件索引分布");
 
-            int qpsdFileHeaderIndexLength = IndexList.Sum(s => s.FileHeaderBytesCount);
+            int qpsfFileHeaderIndexLength = IndexList.Sum(s => s.FileHeaderBytesCount);
 
             this.FileHeader = new QpsfFileHeader();
             this.FileHeader.FileCount = this.FileCount;
 
-            this.FileHeader.IndexHeaderSize = qpsdFileHeaderIndexLength;
+            this.FileHeader.IndexHeaderSize = qpsfFileHeaderIndexLength;
 
             OnActionChanged("正在计算数据偏移");
             this.IndexList[0].FileDataOffset = FileHeader.FileDataOffset;
@@ -322,15 +322,15 @@ namespace UniversalPackageBuilder.Lib.QPSF
             {
                 FileInfo fi = new FileInfo(filelist[i]);
                 
-                QpsfFileItemHeader qpsdIndex = new QpsfFileItemHeader();
-                qpsdIndex.FileName = filelist[i].Remove(0,rootFolder.Length).Trim(new char[]{'\\'});
-                qpsdIndex.FileSize = (int)fi.Length;
+                QpsfFileItemHeader qpsfIndex = new QpsfFileItemHeader();
+                qpsfIndex.FileName = filelist[i].Remove(0,rootFolder.Length).Trim(new char[]{'\\'});
+                qpsfIndex.FileSize = (int)fi.Length;
 
-                qpsdIndex.FullPath = filelist[i];
+                qpsfIndex.FullPath = filelist[i];
 
-                if (string.Compare("$REC$.SORT",qpsdIndex.FileName,true)!=0)
+                if (string.Compare("$REC$.SORT",qpsfIndex.FileName,true)!=0)
                 {
-                    IndexList.Add(qpsdIndex);
+                    IndexList.Add(qpsfIndex);
                 }
             }
         }

@@ -71,16 +71,16 @@ namespace UniversalPackageBuilder.Lib.QPSkin
 
 
             //读取文件内容
-            byte[] fileConetnt = File.ReadAllBytes(filePath);
+            byte[] fileContent = File.ReadAllBytes(filePath);
 
-            int structStgOffset = BitConverter.ToInt32(fileConetnt, 12);
+            int structStgOffset = BitConverter.ToInt32(fileContent, 12);
             byte[] stgContent = new byte[structStgOffset];
 
-            Array.Copy(fileConetnt, fileConetnt.Length - structStgOffset, stgContent, 0, structStgOffset);
+            Array.Copy(fileContent, fileContent.Length - structStgOffset, stgContent, 0, structStgOffset);
 
             File.WriteAllBytes(tempFile, stgContent);
 
-            fileConetnt = null;
+            fileContent = null;
             stgContent = null;
 
             sfh.Extract(tempFile, saveTo);

@@ -53,7 +53,7 @@ namespace UniversalPackageBuilder.Lib.StorageFile
                 {
                     try
                     {
-                        ExtractStroage(saveTo, stg);
+                        ExtractStorage(saveTo, stg);
                     }
                     catch (Exception ee)
                     {
@@ -64,7 +64,7 @@ namespace UniversalPackageBuilder.Lib.StorageFile
             }
         }
 
-        private void ExtractStroage(string path, Storage stg)
+        private void ExtractStorage(string path, Storage stg)
         {
             if (stg == null)
                 return;
@@ -74,7 +74,7 @@ namespace UniversalPackageBuilder.Lib.StorageFile
             Directory.CreateDirectory(path);
             Dictionary<string, string> renameMap = new Dictionary<string, string>();
 
-            LoadNameTableStoreage(stg, list);
+            LoadNameTableStorage(stg, list);
 
             string correctedName;
             foreach (FSLib.IOHelper.Storage.StgElementInfo item in list)
@@ -85,7 +85,7 @@ namespace UniversalPackageBuilder.Lib.StorageFile
                 {
                     using (FSLib.IOHelper.Storage.Storage childStg = stg.OpenStorage(item.Name))
                     {
-                        ExtractStroage(Path.Combine(path,correctedName), childStg);
+                        ExtractStorage(Path.Combine(path,correctedName), childStg);
 
                         childStg.Dispose();
                     }                    
@@ -335,7 +335,7 @@ namespace UniversalPackageBuilder.Lib.StorageFile
         /// </summary>
         /// <param name="stg"></param>
         /// <param name="list"></param>
-        private void LoadNameTableStoreage(Storage stg, IList<FSLib.IOHelper.Storage.StgElementInfo> list)
+        private void LoadNameTableStorage(Storage stg, IList<FSLib.IOHelper.Storage.StgElementInfo> list)
         {
             FSLib.IOHelper.Storage.StgElementInfo ntElement = list.Where(s => s.Name == @"NameTableStorage|||" && s.StgType == FSLib.IOHelper.Storage.StgElementType.Stroage).SingleOrDefault();
 
