@@ -43,13 +43,13 @@ namespace UniversalPackageBuilder.Lib.QPSF
             get
             {
                 // 根据文件名字数确定头部大小
-                Byte[] name = new Byte[FileHeaderBytesCount];
+                Byte[] headerBytes = new Byte[FileHeaderBytesCount];
                 // 计算文件名字节
                 Byte[] fileNameBytes = Encoding.Default.GetBytes(this.FileName);
-                System.Array.Copy(fileNameBytes, name, fileNameBytes.Length);
+                System.Array.Copy(fileNameBytes, headerBytes, fileNameBytes.Length);
                 // 在头部末尾的4个字节写入文件数据偏移
-                Utility.WriteData(name, FileDataOffset, name.Length - 4);
-                return name;
+                Utility.WriteData(headerBytes, FileDataOffset, headerBytes.Length - 4);
+                return headerBytes;
             }
         }
         /// <summary>
@@ -72,17 +72,17 @@ namespace UniversalPackageBuilder.Lib.QPSF
         public void Read(BinaryReader reader)
         {
             // 计算文件长度
-            Int32 value = 0;
+            Int32 nameLength = 0;
             // 格式：文件名字节 + \0 + 偏移(Int32)
             while (reader.BaseStream.Position < reader.BaseStream.Length -1 && reader.ReadByte() != 0 /* 获取文件名长度直到\0 */)
             {
-                value++;
+                nameLength++;
             }
             // 以当前长度退回
-            reader.BaseStream.Seek(-value - 1 /* \0 */, SeekOrigin.Current);
+            reader.BaseStream.Seek(-nameLength - 1 /* \0 */, SeekOrigin.Current);
 
             // 读取文件名
-            Byte[] name = new Byte[value];
+            Byte[] name = new Byte[nameLength];
             reader.Read(name, 0, name.Length);
             this.FileName = Encoding.Default.GetString(name);
 

@@ -120,21 +120,21 @@ namespace UniversalPackageBuilder.Lib.QPSkin
             byte[] stg_file_content = File.ReadAllBytes(tempFile);
 
             //计算skn文件头信息大小
-            int bufferLength = 276;
+            int headerLength = 276;
 
-            byte[] buffer2 = new byte[bufferLength + stg_file_content.Length];
+            byte[] fileContent = new byte[headerLength + stg_file_content.Length];
             byte[] temp;
             //File Header I  (8) 文件头识别码1SIZE=8byte   0x0000000151505346
             temp = BitConverter.GetBytes((long)0x0000000151505346);
-            temp.CopyTo(buffer2, 0);
+            temp.CopyTo(fileContent, 0);
             //File Header II (4) 结构化文件的偏移数据
             temp = BitConverter.GetBytes(stg_file_content.Length);
-            temp.CopyTo(buffer2, 12);
+            temp.CopyTo(fileContent, 12);
 
-            Array.Copy(stg_file_content, 0, buffer2, bufferLength, stg_file_content.Length);
+            Array.Copy(stg_file_content, 0, fileContent, headerLength, stg_file_content.Length);
 
             //写入文件
-            File.WriteAllBytes(saveTo, buffer2);
+            File.WriteAllBytes(saveTo, fileContent);
             #endregion
         }
 
