@@ -123,13 +123,10 @@ namespace UniversalPackageBuilder.Lib.QPSkin
             int headerLength = 276;
 
             byte[] fileContent = new byte[headerLength + stg_file_content.Length];
-            byte[] temp;
             //File Header I  (8) 文件头识别码1SIZE=8byte   0x0000000151505346
-            temp = BitConverter.GetBytes((long)0x0000000151505346);
-            temp.CopyTo(fileContent, 0);
+            BitConverter.GetBytes(0x0000000151505346).CopyTo(fileContent, 0);
             //File Header II (4) 结构化文件的偏移数据
-            temp = BitConverter.GetBytes(stg_file_content.Length);
-            temp.CopyTo(fileContent, 12);
+            BitConverter.GetBytes(stg_file_content.Length).CopyTo(fileContent, 12);
 
             Array.Copy(stg_file_content, 0, fileContent, headerLength, stg_file_content.Length);
 

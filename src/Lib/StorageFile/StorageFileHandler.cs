@@ -108,9 +108,7 @@ namespace UniversalPackageBuilder.Lib.StorageFile
                     {
                         File.WriteAllBytes(argsLoadBuffer.Path, argsLoadBuffer.Buffer);
                         
-                        FileOperationEventArgs writeFileArgs = new FileOperationEventArgs(argsLoadBuffer.Path);
-
-                        OnFileWrited(writeFileArgs);
+                        OnFileWrited(new FileOperationEventArgs(argsLoadBuffer.Path));
                     }                    
                     #endregion
                 }
@@ -244,9 +242,7 @@ namespace UniversalPackageBuilder.Lib.StorageFile
 
                     buffer = File.ReadAllBytes(file);
 
-                    FileOperationEventArgs argFileReaded = new FileOperationEventArgs(file);
-
-                    if (!OnFileReaded(argFileReaded))
+                    if (!OnFileReaded(new FileOperationEventArgs(file)))
                     {
                         ByteOperationEventArgs argLoaded = new ByteOperationEventArgs(buffer, file);
                         if (!OnBufferLoadedFromFile(argLoaded))
