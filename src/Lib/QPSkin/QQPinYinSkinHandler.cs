@@ -10,6 +10,8 @@ namespace UniversalPackageBuilder.Lib.QPSkin
     /// </summary>
     class QQPinYinSkinHandler : FileHandlerBase,IFileHandler
     {
+        const ulong Qpsfc_File_Header = 0x0000000151505346;
+
         StorageFile.StorageFileHandler sfh;
 
         public QQPinYinSkinHandler()
@@ -34,8 +36,6 @@ namespace UniversalPackageBuilder.Lib.QPSkin
         /// <returns></returns>
         public HeaderVerifyResult VerifyFile(string path)
         {
-            const ulong Qpsfc_File_Header = 0x0000000151505346;
-
             BinaryReader reader = null;
             try
             {
@@ -124,7 +124,7 @@ namespace UniversalPackageBuilder.Lib.QPSkin
 
             byte[] fileContent = new byte[headerLength + stg_file_content.Length];
             //File Header I  (8) 文件头识别码1SIZE=8byte   0x0000000151505346
-            BitConverter.GetBytes(0x0000000151505346).CopyTo(fileContent, 0);
+            BitConverter.GetBytes(Qpsfc_File_Header).CopyTo(fileContent, 0);
             //File Header II (4) 结构化文件的偏移数据
             BitConverter.GetBytes(stg_file_content.Length).CopyTo(fileContent, 12);
 

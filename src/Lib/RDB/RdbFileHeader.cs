@@ -18,7 +18,7 @@ namespace UniversalPackageBuilder.Lib.RDB
 
         public RdbFileHeader()
         {
-            FileHeaderOffset = 36;
+            FileHeaderOffset = HeaderLength;
         }
 
         #region public property
