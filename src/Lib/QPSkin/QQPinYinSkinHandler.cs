@@ -126,7 +126,7 @@ namespace UniversalPackageBuilder.Lib.QPSkin
             //File Header I  (8) 文件头识别码1SIZE=8byte   0x0000000151505346
             BitConverter.GetBytes(Qpsfc_File_Header).CopyTo(fileContent, 0);
             //File Header II (4) 结构化文件的偏移数据
-            BitConverter.GetBytes(stg_file_content.Length).CopyTo(fileContent, 12);
+            Utility.WriteData(fileContent, stg_file_content.Length, 12);
 
             Array.Copy(stg_file_content, 0, fileContent, headerLength, stg_file_content.Length);
 
